@@ -433,4 +433,40 @@ namespace EvvaTix
       Console.WriteLine("PAYLOAD OK | suite 4.10.0 | exact release bytes | isolated install/upgrade | previous backup | no downgrade | reports preserved | current readme/terms");
     }
   }
+  /// <summary>
+  /// How a component is installed: copied from the payload embedded in this installer, or by a setup
+  /// program downloaded in a zip archive and run silently.
+  /// </summary>
+  internal enum InstallKind
+  {
+    EmbeddedPayload,
+    DownloadedSetup
+  }
+  internal static class Program
+  {
+    /// <summary>
+    /// "--self-test [reference.exe]" verifies the payload and exits 0, or prints why not and exits 1.
+    /// With no arguments the installer window opens.
+    /// </summary>
+    [STAThread]
+    private static int Main(string[] args)
+    {
+      if (args.Length > 0 && args[0] == "--self-test")
+      {
+        try
+        {
+          EmbeddedSuitePackage.Verify(args.Length > 1 ? args[1] : null);
+          return 0;
+        }
+        catch (Exception ex)
+        {
+          Console.WriteLine(ex.Message);
+          return 1;
+        }
+      }
+      Application.EnableVisualStyles();
+      Application.Run(new InstallerForm());
+      return 0;
+    }
+  }
 }
