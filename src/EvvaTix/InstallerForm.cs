@@ -6,7 +6,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Media;
-using System.Net;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Windows.Forms;
