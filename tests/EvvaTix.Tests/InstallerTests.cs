@@ -17,7 +17,7 @@ namespace EvvaTix.Tests
   public sealed class InstallerTests : IDisposable
   {
     private const string Uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
-    private static readonly string Here = AppDomain.CurrentDomain.BaseDirectory;
+    private static readonly string Here = Path.GetDirectoryName(typeof(InstallerTests).Assembly.Location);
     private readonly string folder = Path.Combine(Path.GetTempPath(), "EvvaTix-Tests-" + Guid.NewGuid().ToString("N"));
     private readonly string workingFolder = Environment.CurrentDirectory;
 
