@@ -54,7 +54,7 @@ namespace EvvaTix
     /// The setter stores a default. For every key except "suite", the getter passes that default
     /// through ComponentPaths.Resolve, so the value read back can differ from the value set.
     /// </summary>
-    public string InstalledPath { get { return Key == "suite" ? defaultInstalledPath : RalreVexDeployment.ComponentPaths.Resolve(Key, defaultInstalledPath); } set { defaultInstalledPath = value; } }
+    public string InstalledPath { get { return Key == "suite" ? defaultInstalledPath : ComponentPaths.Resolve(Key, defaultInstalledPath); } set { defaultInstalledPath = value; } }
 
     /// <summary>
     /// A missing file means not installed, and with no RequiredVersion the file alone is enough. An
@@ -76,7 +76,7 @@ namespace EvvaTix
     {
       if (string.IsNullOrWhiteSpace(AdditionalPath)) return true;
       // The afterburner's additional file is resolved under the "rtss" key, not its own.
-      return File.Exists(Key == "afterburner" ? RalreVexDeployment.ComponentPaths.Resolve("rtss", AdditionalPath) : AdditionalPath);
+      return File.Exists(Key == "afterburner" ? ComponentPaths.Resolve("rtss", AdditionalPath) : AdditionalPath);
     }
     public Version GetInstalledVersion()
     {
